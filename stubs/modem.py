@@ -7,7 +7,7 @@ import os, pty, signal, sys, tty
 
 name = sys.argv[1]
 master, slave = pty.openpty()
-tty.setraw(slave)  # свой конец слейва держим открытым: закрытие порта программой не рвет связь
+tty.setraw(slave)  # свой конец держим открытым: закрытие порта программой не рвет связь
 if os.path.lexists(name):
     os.remove(name)
 os.symlink(os.ttyname(slave), name)
@@ -42,5 +42,7 @@ try:
                 line = ""
             elif ch != "\n":
                 line += ch
+except KeyboardInterrupt:
+    pass
 finally:
     os.remove(name)
