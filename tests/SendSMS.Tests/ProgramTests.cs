@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Xunit;
 
 namespace SelraRel.Tests
@@ -60,11 +59,6 @@ namespace SelraRel.Tests
             return modem.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
         }
 
-        private string LogName()
-        {
-            return Path.Combine(dir, String.Format("{0:yyyy-MM-dd}", DateTime.Today) + ".txt");
-        }
-
         [Fact]
         public void FewArgumentsShowHelp()
         {
@@ -82,7 +76,7 @@ namespace SelraRel.Tests
             Assert.Contains("Закрываю порт COM7", output);
             /* В журнале тот же диалог, что и на экране, со временем в начале строки */
             var screen = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(l => l.Trim());
-            var log = File.ReadAllLines(LogName()).Select(l => l.Substring("[HH:mm:ss] ".Length).Trim());
+            var log = File.ReadAllLines(Path.Combine(dir, String.Format("{0:yyyy-MM-dd}.txt", DateTime.Today))).Select(l => l.Substring("[HH:mm:ss] ".Length).Trim());
             Assert.Equal(screen, log);
         }
 
