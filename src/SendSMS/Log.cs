@@ -62,7 +62,7 @@ namespace SelraRel
             string result = "";
             try
             {
-                using (FileStream logFile = new FileStream(fName, FileMode.Open))
+                using (FileStream logFile = new FileStream(String.Format("{0:yyyy-MM-dd}", _date) + ".txt", FileMode.Open))
                 {
                     using (StreamReader reader = new StreamReader(logFile, Encoding.UTF8))
                     {

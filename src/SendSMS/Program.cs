@@ -257,7 +257,7 @@ namespace SelraRel
                         Console.WriteLine("Шлем часть {0} из {1}", ((byte)(j+1)).ToString(), ((byte)ParsCount).ToString());
                         log.AddEvent("Шлем часть " + ((byte)(j + 1)).ToString() + " из " + ((byte)ParsCount).ToString());
                         TXT = "";
-                        TXT = TXT + "0041000B91" + phoneLong;
+                        TXT = TXT + "004100" + Conversion.Hex((byte)(args[1].Length - 1)).PadLeft(2, '0') + "91" + phoneLong;
                         TXT = TXT + "0000";
                         if (j < size / 153)
                         {
@@ -373,7 +373,7 @@ namespace SelraRel
 
                         Console.WriteLine("<< {0}", RES);
                         log.AddEvent("<< " + RES);
-                        if (RES.ToUpper().Substring(0,5) != "+CMGS")
+                        if (!RES.ToUpper().StartsWith("+CMGS"))
                         {
                             Console.WriteLine("Модем выдал неожиданное: {0}", RES);
                             log.AddEvent("Модем выдал неожиданное: " + RES);
@@ -517,7 +517,7 @@ namespace SelraRel
 
                     Console.WriteLine("<< {0}", RES);
                     log.AddEvent("<< " + RES);
-                    if (RES.ToUpper().Substring((0), 5) != "+CMGS")
+                    if (!RES.ToUpper().StartsWith("+CMGS"))
                     {
                         Console.WriteLine("Модем выдал неожиданное: {0}", RES);
                         log.AddEvent("Модем выдал неожиданное: " + RES);

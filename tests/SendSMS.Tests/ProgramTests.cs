@@ -80,13 +80,16 @@ namespace SelraRel.Tests
             Assert.Equal(screen, log);
         }
 
-        [Fact]
-        public void LongSmsFromFileGoesInPduParts()
+        /* Нечетное число цифр дополняется F, четное - нет */
+        [Theory]
+        [InlineData("79991112233")]
+        [InlineData("380501234567")]
+        public void LongSmsFromFileGoesInPduParts(string phone)
         {
             string text = String.Concat(Enumerable.Range(0, 400).Select(i => (char)('!' + i * 7 % 94)));
             File.WriteAllText(Path.Combine(dir, "sms.txt"), text);
             StartModem();
-            Run("7", "+79991112233", "/FILE=sms.txt");
+            Run("7", "+" + phone, "/FILE=sms.txt");
             string[] got = ModemGot();
             Assert.Equal(new[] { "ATZ", "AT+CMGF=0" }, got.Take(2));
             Assert.Equal(8, got.Length);
@@ -96,10 +99,10 @@ namespace SelraRel.Tests
                 string pdu = got[2 * k + 1];
                 Assert.Equal("AT+CMGS=" + (pdu.Length / 2 - 1), got[2 * k]);
                 byte[] octets = Convert.FromHexString(pdu);
-                /* SMSC по умолчанию, SMS-SUBMIT с заголовком, 11 цифр международного номера */
-                Assert.Equal("0041000B91", pdu.Substring(0, 10));
+                /* SMSC по умолчанию, SMS-SUBMIT с заголовком, число цифр международного номера */
+                Assert.Equal("004100" + phone.Length.ToString("X2") + "91", pdu.Substring(0, 10));
                 string digits = String.Concat(octets.Skip(5).Take(6).Select(b => $"{b & 15}{b >> 4}"));
-                Assert.Equal("79991112233", digits.Substring(0, 11));
+                Assert.Equal(phone, digits.Substring(0, phone.Length));
                 int udl = octets[13];
                 Assert.Equal(k < 3 ? 160 : 400 - 2 * 153 + 7, udl);
                 /* Заголовок 05 00 03, одна ссылка на все части, часть k из 3 */
@@ -115,6 +118,15 @@ namespace SelraRel.Tests
                 }
             }
             Assert.Equal(text, joined);
+        }
+
+        /* Перевод строки в конце файла возвращается эхом: короткая строка вместо +CMGS */
+        [Fact]
+        public void ShortReplyAfterSmsIsReported()
+        {
+            File.WriteAllText(Path.Combine(dir, "sms.txt"), "Meet at five\r\n");
+            StartModem();
+            Assert.Contains("Модем выдал неожиданное: ", Run("7", "+79991112233", "/FILE=sms.txt"));
         }
 
         [Theory]
