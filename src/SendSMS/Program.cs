@@ -478,13 +478,12 @@ namespace SelraRel
 
                     Console.WriteLine("<< {0}", RES);
                     log.AddEvent("<< " + RES);
-                    string TXT = message; // загоняем в переменную для передачи
 
-                    Console.WriteLine(">> {0}", TXT);
-                    log.AddEvent(">> " + TXT);
+                    Console.WriteLine(">> {0}", message);
+                    log.AddEvent(">> " + message);
                     try
                     {
-                        serialPort.Write(TXT + (Char)26);
+                        serialPort.Write(message + (Char)26);
                     }
                     catch (Exception exc)
                     {
